@@ -1,0 +1,100 @@
+using Melrinix.Logger.Data;
+using Melrinix.Logger.Models;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Melrinix.Logger.Repositories
+{
+    /// <summary>
+    /// Keeps all records in one file, each prefixed by the separator and written as JSON.
+    /// </summary>
+    public class TextFileRepository : BaseGLogRepository
+    {
+        public TextFileRepository(IMessageDetails messageDetails) : base(messageDetails)
+        {
+        }
+
+        /// <summary>
+        /// Relative path, so the file lands in the process's current directory.
+        /// </summary>
+        private static readonly string _glogPath = "Glog.txt";
+        private static readonly string[] _separator = { "|---Separator---|" };
+
+        public override IGLog[] GetByLimit()
+        {
+            try
+            {
+                if (!System.IO.File.Exists(_glogPath))
+                    return (new IGLog[] { });
+                
+                var fileContent = System.IO.File.ReadAllText(_glogPath);
+                // Strips that type name from the text before parsing, so entries containing it
+                // still deserialize.
+                fileContent = fileContent.Replace("Sales.Model.GeneralLog.GLog", "");
+
+                var strArray = fileContent.Split(_separator, StringSplitOptions.None);
+                var logs = new List<GLog>();
+
+                foreach (var item in strArray)
+                {
+                    // The file starts with a separator, so the first split piece is empty and
+                    // skipped.
+                    if (string.IsNullOrEmpty(item?.Trim()))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        // Unparseable entries are skipped; the remaining records are still
+                        // returned.
+                        logs.Add(JsonConvert.DeserializeObject<GLog>(item));
+                    }
+                    catch
+                    {
+                        //ignored
+                    }
+                }
+                // Returns the whole file, not a limited batch, so the upload posts every stored
+                // record at once.
+                return logs.Cast<IGLog>().ToArray();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public override void Insert(IGLog gLog)
+        {
+            DoAction(() =>
+            {
+                System.IO.File.AppendAllText(_glogPath,
+                    $"{string.Join("",_separator)}{JsonConvert.SerializeObject(gLog)}{Environment.NewLine}");
+            });
+        }
+
+        public override void InsertBulk(IEnumerable<IGLog> gLogs)
+        {
+            DoAction(() =>
+            {
+                var fileContent = string.Concat(
+                    gLogs.Select(c => $"{string.Join("",_separator)}{JsonConvert.SerializeObject(c)}{Environment.NewLine}"));
+                System.IO.File.AppendAllText(_glogPath, fileContent);
+            });
+        }
+
+        /// <summary>
+        /// Clears the entire file whatever ids are given, including records written after the last
+        /// read.
+        /// </summary>
+        public override void Delete(long[] b)
+        {
+            DoAction(() =>
+            {
+                System.IO.File.WriteAllText(_glogPath, "");
+            });
+        }
+    }
+}
