@@ -71,7 +71,7 @@ namespace Melrinix.Logger.Repositories
                     // Builds one numbered placeholder per id, e.g. three ids give "{0},{1},{2}",
                     // so values are passed as parameters.
                     var parameters = string.Join(",", ids.Select((id, index) => "{" + index + "}"));
-                    context.Database.ExecuteSqlCommand("delete from Glog where Id in (" + parameters + ")", ids.Cast<object>().ToArray());
+                    context.Database.ExecuteSqlRaw("delete from Glog where Id in (" + parameters + ")", ids.Cast<object>().ToArray());
                 }
             });
         }

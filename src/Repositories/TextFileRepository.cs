@@ -22,6 +22,11 @@ namespace Melrinix.Logger.Repositories
         private static readonly string _glogPath = "Glog.txt";
         private static readonly string[] _separator = { "|---Separator---|" };
 
+        /// <summary>
+        /// Background writes overlap; appends from two threads at once overwrite each other.
+        /// </summary>
+        private static readonly object _fileLock = new object();
+
         public override IGLog[] GetByLimit()
         {
             try
@@ -70,8 +75,9 @@ namespace Melrinix.Logger.Repositories
         {
             DoAction(() =>
             {
-                System.IO.File.AppendAllText(_glogPath,
-                    $"{string.Join("",_separator)}{JsonConvert.SerializeObject(gLog)}{Environment.NewLine}");
+                lock (_fileLock)
+                    System.IO.File.AppendAllText(_glogPath,
+                        $"{string.Join("",_separator)}{JsonConvert.SerializeObject(gLog)}{Environment.NewLine}");
             });
         }
 
@@ -81,7 +87,8 @@ namespace Melrinix.Logger.Repositories
             {
                 var fileContent = string.Concat(
                     gLogs.Select(c => $"{string.Join("",_separator)}{JsonConvert.SerializeObject(c)}{Environment.NewLine}"));
-                System.IO.File.AppendAllText(_glogPath, fileContent);
+                lock (_fileLock)
+                    System.IO.File.AppendAllText(_glogPath, fileContent);
             });
         }
 
@@ -93,7 +100,8 @@ namespace Melrinix.Logger.Repositories
         {
             DoAction(() =>
             {
-                System.IO.File.WriteAllText(_glogPath, "");
+                lock (_fileLock)
+                    System.IO.File.WriteAllText(_glogPath, "");
             });
         }
     }
