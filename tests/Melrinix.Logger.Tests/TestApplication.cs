@@ -1,0 +1,37 @@
+using Melrinix.Logger.Models;
+using System;
+using System.Diagnostics;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Melrinix.Logger.Tests
+{
+    /// <summary>
+    /// The host application's context, and a wait for the background writes.
+    /// </summary>
+    public class TestApplication : IMessageDetails
+    {
+        public string GetDescriminator() => "Tests";
+        public string GetSource() => "Sales";
+        public string GetVersion() => "2.1";
+        public string GetCompanyName() => "Test Company";
+        public string GetLoggedUser() => "tester";
+        public string GetBusinessId() => "42";
+        public bool GetIsMain() => true;
+
+        public static IGLog[] WaitFor(Func<IGLog[]> read, Func<IGLog[], bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            var logs = read();
+            while (!(logs != null && done(logs)) && watch.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                Thread.Sleep(50);
+                logs = read();
+            }
+            Assert.NotNull(logs);
+            return logs;
+        }
+    }
+}
