@@ -1,6 +1,8 @@
 using Melrinix.Logger.Models;
+using Melrinix.Logger.Services;
 using System;
 using System.Diagnostics;
+using System.Net.Http;
 using System.Threading;
 using Xunit;
 
@@ -9,7 +11,8 @@ using Xunit;
 namespace Melrinix.Logger.Tests
 {
     /// <summary>
-    /// The host application's context, and a wait for the background writes.
+    /// The host application's context, a wait for the background writes, and the upload check
+    /// that each storage runs.
     /// </summary>
     public class TestApplication : IMessageDetails
     {
@@ -32,6 +35,19 @@ namespace Melrinix.Logger.Tests
             }
             Assert.NotNull(logs);
             return logs;
+        }
+
+        public static void UploadPostsTheRecordsThenDeletesThem(IGLogService service)
+        {
+            var text = "upload " + Guid.NewGuid();
+            service.InsertInfoMessages("Upload", text);
+            WaitFor(service.GetByLimit, l => l.Length == 1);
+
+            service.Upload().Wait();
+
+            using (var client = new HttpClient())
+                Assert.Contains(text, client.GetStringAsync("https://logs.example/api/v1/logs").Result);
+            Assert.Empty(WaitFor(service.GetByLimit, l => l.Length == 0));
         }
     }
 }

@@ -91,5 +91,8 @@ namespace Melrinix.Logger.Tests
             Assert.Empty(TestApplication.WaitFor(_service.GetByLimit, l => l.Length == 0));
             Assert.Equal("", File.ReadAllText("Glog.txt"));
         }
+
+        [Fact]
+        public void UploadPostsTheRecordsThenDeletesThem() => TestApplication.UploadPostsTheRecordsThenDeletesThem(_service);
     }
 }
