@@ -53,7 +53,8 @@ namespace Melrinix.Logger.Tests
             var logs = Logs(5, 1);
             _service.InsertBulk(logs);
 
-            var stored = WaitFor(5);
+            // The Ids reach the records handed in once EF Core has read them back.
+            var stored = TestApplication.WaitFor(_service.GetByLimit, l => l.Length == 5 && logs.All(log => log.Id > 0));
             Assert.Equal(logs.Select(l => l.Message), stored.Select(l => l.Message));
             Assert.Equal(logs.Select(l => l.Id), stored.Select(l => l.Id));
             Assert.Equal(stored.Select(l => l.Id).OrderBy(id => id), stored.Select(l => l.Id));
