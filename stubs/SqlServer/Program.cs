@@ -112,15 +112,15 @@ namespace Melrinix.Logger.Stubs.SqlServer
         {
             var data = _reply.ToArray();
             byte packetId = 1;
-            for (int offset = 0; offset < data.Length || offset == 0; offset += 4088)
+            var offset = 0;
+            do
             {
                 var size = Math.Min(4088, data.Length - offset);
-                var last = offset + size >= data.Length;
+                var last = offset + size == data.Length;
                 _stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((size + 8) >> 8), (byte)(size + 8), 0, 0, packetId++, 0 });
                 _stream.Write(data, offset, size);
-                if (last)
-                    break;
-            }
+                offset += size;
+            } while (offset < data.Length);
             _reply.SetLength(0);
         }
 
@@ -261,7 +261,7 @@ namespace Melrinix.Logger.Stubs.SqlServer
         /// <summary>
         /// The T-SQL that EF Core 6 sends for the logger, in the form SQLite takes.
         /// </summary>
-        public static string Translate(string sql)
+        private static string Translate(string sql)
         {
             sql = sql.Replace("SET NOCOUNT ON;", "").Replace("bigint NOT NULL IDENTITY", "INTEGER NOT NULL").Replace("nvarchar(max)", "nvarchar")
                 .Replace("@@ROWCOUNT", "changes()").Replace("scope_identity()", "last_insert_rowid()");
