@@ -153,8 +153,8 @@ namespace Melrinix.Logger.Repositories
         }
 
         /// <summary>
-        /// Sends stored records in batches and deletes each batch only after a success status, so a
-        /// failed post leaves the rows for the next call.
+        /// Sends stored records in batches and deletes each batch only after a success status; a
+        /// failed post ends the upload and leaves the rows for the next call.
         /// </summary>
         public async Task Upload()
         {
@@ -189,6 +189,8 @@ namespace Melrinix.Logger.Repositories
                         // again before they are removed.
                         Delete(ids);
                     }
+                    else
+                        return;
                     logs=GetByLimit();
                     // Stops once fewer than 50 records remain; those wait for the next Upload
                     // call.

@@ -1,5 +1,6 @@
 // Stand-in for the log web service at logs.example: keeps the records posted to /api/v1/logs in
-// memory and lists them again on GET. HTTPS on 127.0.0.1:443 with the certificate and key whose
+// memory and lists them again on GET. A batch with a record that breaks the GLog model's rules (a
+// descriminator and a source, a message of eight characters or more) is refused whole. HTTPS on 127.0.0.1:443 with the certificate and key whose
 // PEM files are named on the command line.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -29,6 +30,9 @@ namespace Melrinix.Logger.Stubs.LogsApi
                     using var posted = await JsonDocument.ParseAsync(request.Body);
                     if (posted.RootElement.ValueKind != JsonValueKind.Array)
                         return Results.BadRequest();
+                    if (posted.RootElement.EnumerateArray().Any(log =>
+                            Length(log, "Descriminator") < 1 || Length(log, "Source") < 1 || Length(log, "Message") < 8))
+                        return Results.BadRequest();
                     lock (logs)
                         logs.AddRange(posted.RootElement.EnumerateArray().Select(log => log.Clone()));
                     return Results.Ok();
@@ -45,5 +49,8 @@ namespace Melrinix.Logger.Stubs.LogsApi
             });
             app.Run();
         }
+
+        private static int Length(JsonElement log, string name) =>
+            log.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString().Length : 0;
     }
 }

@@ -94,5 +94,15 @@ namespace Melrinix.Logger.Tests
 
         [Fact]
         public void UploadPostsTheRecordsThenDeletesThem() => TestApplication.UploadPostsTheRecordsThenDeletesThem(_service);
+
+        [Fact]
+        public void UploadStopsWhenTheServiceRefusesTheBatch()
+        {
+            _service.InsertBulk(Enumerable.Range(0, 49).Select(i => _service.GetUsersLog(i)).Append(new GLog()).ToArray());
+            WaitFor(50);
+
+            Assert.True(_service.Upload().Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(50, _service.GetByLimit().Length);
+        }
     }
 }
