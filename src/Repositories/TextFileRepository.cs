@@ -93,15 +93,17 @@ namespace Melrinix.Logger.Repositories
         }
 
         /// <summary>
-        /// Clears the entire file whatever ids are given, including records written after the last
-        /// read.
+        /// File records carry no Id; GetByLimit reads them in file order and writes only append, so
+        /// the given ids stand for the first records. Those go, with entries that do not parse;
+        /// records written after the read stay.
         /// </summary>
         public override void Delete(long[] b)
         {
             DoAction(() =>
             {
                 lock (_fileLock)
-                    System.IO.File.WriteAllText(_glogPath, "");
+                    System.IO.File.WriteAllText(_glogPath, string.Concat(GetByLimit().Skip(b.Length)
+                        .Select(c => $"{string.Join("",_separator)}{JsonConvert.SerializeObject(c)}{Environment.NewLine}")));
             });
         }
     }

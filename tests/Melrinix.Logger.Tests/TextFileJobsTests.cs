@@ -93,6 +93,20 @@ namespace Melrinix.Logger.Tests
         }
 
         [Fact]
+        public void DeleteKeepsTheRecordsWrittenAfterTheRead()
+        {
+            _service.Insert(_service.GetUsersLog(1));
+            var read = WaitFor(1);
+            _service.Insert(_service.GetDonglesNumberLog(2));
+            WaitFor(2);
+
+            _service.Delete(read.Select(l => l.Id).ToArray());
+
+            var left = TestApplication.WaitFor(_service.GetByLimit, l => l.Length < 2);
+            Assert.Equal("Dongles Number : 2", Text(Assert.Single(left)));
+        }
+
+        [Fact]
         public void UploadPostsTheRecordsThenDeletesThem() => TestApplication.UploadPostsTheRecordsThenDeletesThem(_service);
 
         [Fact]
