@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Melrinix.Logger.Models;
 using System;
@@ -22,7 +23,20 @@ namespace Melrinix.Logger.Data
         public LogContext(string dbName) => _dbName = dbName;
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
-            => optionsBuilder.UseSqlServer($@"Data Source={GetServerName()};Initial Catalog={_dbName};Persist Security Info=True;User ID = sa; Password = YOUR_PASSWORD;");
+            => optionsBuilder.UseSqlServer($@"Data Source={GetServerName()};Initial Catalog={_dbName};Persist Security Info=True;{GetLogin()}");
+
+        /// <summary>
+        /// The SQL Server login comes from DbLogin.txt beside the executable: the user on its first
+        /// line, the password on its second. Without it no login is given.
+        /// </summary>
+        private static string GetLogin()
+        {
+            var loginFile = System.AppDomain.CurrentDomain.BaseDirectory + "DbLogin.txt";
+            if (!File.Exists(loginFile))
+                return "";
+            var lines = File.ReadAllLines(loginFile);
+            return new SqlConnectionStringBuilder { UserID = lines[0].Trim(), Password = lines[1] }.ConnectionString;
+        }
 
 
         /// <summary>

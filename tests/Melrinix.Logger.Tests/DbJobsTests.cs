@@ -2,6 +2,7 @@ using Melrinix.Logger.Data;
 using Melrinix.Logger.Models;
 using Melrinix.Logger.Repositories;
 using Melrinix.Logger.Services;
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
@@ -33,6 +34,13 @@ namespace Melrinix.Logger.Tests
                 log.HappenedAt = first.AddSeconds(i * secondsApart);
                 return log;
             }).ToArray();
+        }
+
+        [Fact]
+        public void TheLoginComesFromDbLoginTxt()
+        {
+            var login = new SqlConnectionStringBuilder(new LogContext().Database.GetConnectionString());
+            Assert.Equal(("tester", "test password"), (login.UserID, login.Password));
         }
 
         [Fact]
