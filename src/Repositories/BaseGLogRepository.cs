@@ -167,7 +167,7 @@ namespace Melrinix.Logger.Repositories
                 if (!connected)
                     return;
 
-                var client = GetHttpClient();
+                using var client = GetHttpClient();
 
                 // May return null on a storage error; reading Length then throws and the catch
                 // below ends the upload.
@@ -178,7 +178,7 @@ namespace Melrinix.Logger.Repositories
                     var json = JsonConvert.SerializeObject(logs);
                     var data = new StringContent(json, Encoding.UTF8, "application/json");
 
-                    var res = await client.PostAsync("https://logs.example/api/v1/logs", data);
+                    using var res = await client.PostAsync("https://logs.example/api/v1/logs", data);
 
                     var apiResult = await res.Content.ReadAsStringAsync();
 
@@ -209,7 +209,7 @@ namespace Melrinix.Logger.Repositories
         {
             try
             {
-                var ping = new System.Net.NetworkInformation.Ping();
+                using var ping = new System.Net.NetworkInformation.Ping();
                 var host = "google.com";
                 var buffer = new byte[32];
                 var timeout = 1000;
