@@ -1,7 +1,7 @@
 // Stand-in for the log web service at logs.example: keeps the records posted to /api/v1/logs in
 // memory and lists them again on GET. A batch with a record that breaks the GLog model's rules (a
-// descriminator and a source, a message of eight characters or more) is refused whole. HTTPS on 127.0.0.1:443 with the certificate and key whose
-// PEM files are named on the command line.
+// descriminator and a source, a message of eight characters or more) is refused whole. HTTPS on
+// 127.0.0.1:443 with the certificate and key whose PEM files are named on the command line.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
