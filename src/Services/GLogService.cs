@@ -12,45 +12,45 @@ namespace Melrinix.Logger.Services
     /// </summary>
     public class GLogService : IGLogService
     {
-        private readonly IGLogRepository _gLog;
+        private readonly IGLogRepository _gLogRepository;
 
-        public GLogService(IGLogRepository gLog)
+        public GLogService(IGLogRepository gLogRepository)
         {
-            _gLog = gLog;
+            _gLogRepository = gLogRepository;
         }
 
-        public void Delete(long[] ids) => _gLog.Delete(ids);
-        public IGLog[] GetByLimit() => _gLog.GetByLimit();
+        public void Delete(long[] ids) => _gLogRepository.Delete(ids);
+        public IGLog[] GetByLimit() => _gLogRepository.GetByLimit();
 
-        public IGLog GetDonglesNumberLog(int donglesNumber) => _gLog.GetDonglesNumberLog(donglesNumber);
+        public IGLog GetDonglesNumberLog(int donglesNumber) => _gLogRepository.GetDonglesNumberLog(donglesNumber);
 
-        public IGLog GetScreenLog(double width, double height) => _gLog.GetScreenLog(width, height);
+        public IGLog GetScreenLog(double width, double height) => _gLogRepository.GetScreenLog(width, height);
 
-        public IGLog GetUsersLog(int usersCount) => _gLog.GetUsersLog(usersCount);
+        public IGLog GetUsersLog(int usersCount) => _gLogRepository.GetUsersLog(usersCount);
 
         /// <summary>
         /// Returns at once; the record is written in the background after the exception text is
         /// built.
         /// </summary>
-        public void InserMelrinixError(Exception ex) => _gLog.InserMelrinixError(ex);
+        public void InserMelrinixError(Exception ex) => _gLogRepository.InserMelrinixError(ex);
 
-        public void Insert(IGLog gLog) => _gLog.Insert(gLog);
+        public void Insert(IGLog gLog) => _gLogRepository.Insert(gLog);
 
-        public void InsertBulk(IGLog[] gLogs) => _gLog.InsertBulk(gLogs);
-        public void InsertBulk(IEnumerable<IGLog> gLogs) => _gLog.InsertBulk(gLogs);
+        public void InsertBulk(IGLog[] gLogs) => _gLogRepository.InsertBulk(gLogs);
+        public void InsertBulk(IEnumerable<IGLog> gLogs) => _gLogRepository.InsertBulk(gLogs);
 
-        public void InsertFormClosed(string formName) => _gLog.InsertFormClosed(formName);
+        public void InsertFormClosed(string formName) => _gLogRepository.InsertFormClosed(formName);
 
-        public void InsertFormOpenned(string formName) => _gLog.InsertFormOpenned(formName);
+        public void InsertFormOpenned(string formName) => _gLogRepository.InsertFormOpenned(formName);
 
-        public void InsertInfoMessages(string name, string message) => _gLog.InsertInfoMessages(name, message);
+        public void InsertInfoMessages(string name, string message) => _gLogRepository.InsertInfoMessages(name, message);
 
-        public void LoginLog(int usersCount, double width, double height, int donglesNumber) => _gLog.LoginLog(usersCount, width, height, donglesNumber);
+        public void LoginLog(int usersCount, double width, double height, int donglesNumber) => _gLogRepository.LoginLog(usersCount, width, height, donglesNumber);
 
         /// <summary>
         /// The returned task completes without throwing even when the upload fails, because the
         /// repository swallows errors.
         /// </summary>
-        public Task Upload() => _gLog.Upload();
+        public Task Upload() => _gLogRepository.Upload();
     }
 }
