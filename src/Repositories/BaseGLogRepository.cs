@@ -105,8 +105,8 @@ namespace Melrinix.Logger.Repositories
         /// </summary>
         public void InsertInfoMessages(string name, string message)
         {
-            var message2 = $"Info Message : {name} : {message}";
-            var gLog = new GLog(Enums.LogLevel.Warn, message2, _messageDetails);
+            var logMessage = $"Info Message : {name} : {message}";
+            var gLog = new GLog(Enums.LogLevel.Warn, logMessage, _messageDetails);
             Insert(gLog);
         }
 

@@ -39,10 +39,10 @@ namespace Melrinix.Logger.Repositories
                 // still deserialize.
                 fileContent = fileContent.Replace("Sales.Model.GeneralLog.GLog", "");
 
-                var strArray = fileContent.Split(_separator, StringSplitOptions.None);
+                var entries = fileContent.Split(_separator, StringSplitOptions.None);
                 var logs = new List<GLog>();
 
-                foreach (var item in strArray)
+                foreach (var item in entries)
                 {
                     // The file starts with a separator, so the first split piece is empty and
                     // skipped.
@@ -97,12 +97,12 @@ namespace Melrinix.Logger.Repositories
         /// the given ids stand for the first records. Those go, with entries that do not parse;
         /// records written after the read stay.
         /// </summary>
-        public override void Delete(long[] b)
+        public override void Delete(long[] ids)
         {
             DoAction(() =>
             {
                 lock (_fileLock)
-                    System.IO.File.WriteAllText(_glogPath, string.Concat(GetByLimit().Skip(b.Length)
+                    System.IO.File.WriteAllText(_glogPath, string.Concat(GetByLimit().Skip(ids.Length)
                         .Select(c => $"{string.Join("",_separator)}{JsonConvert.SerializeObject(c)}{Environment.NewLine}")));
             });
         }
