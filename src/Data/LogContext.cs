@@ -31,7 +31,7 @@ namespace Melrinix.Logger.Data
         /// </summary>
         private static string GetLogin()
         {
-            var loginFile = System.AppDomain.CurrentDomain.BaseDirectory + "DbLogin.txt";
+            var loginFile = AppDomain.CurrentDomain.BaseDirectory + "DbLogin.txt";
             if (!File.Exists(loginFile))
                 return "";
             var lines = File.ReadAllLines(loginFile);
@@ -45,8 +45,7 @@ namespace Melrinix.Logger.Data
         /// </summary>
         private static string GetServerName()
         {
-            string path = System.AppDomain.CurrentDomain.BaseDirectory;
-            var serverFile = path + "ServerName.txt";
+            var serverFile = AppDomain.CurrentDomain.BaseDirectory + "ServerName.txt";
             if (File.Exists(serverFile))
             {
                 var text = File.ReadAllText(serverFile);

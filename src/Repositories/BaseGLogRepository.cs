@@ -217,7 +217,7 @@ namespace Melrinix.Logger.Repositories
                 // Synchronous ping with a one-second timeout; any failure, including name
                 // resolution, counts as offline.
                 var reply = ping.Send(host, timeout, buffer, pingOptions);
-                return (reply.Status == System.Net.NetworkInformation.IPStatus.Success);
+                return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
             }
             catch (Exception)
             {

@@ -32,7 +32,7 @@ namespace Melrinix.Logger.Repositories
             try
             {
                 if (!System.IO.File.Exists(_glogPath))
-                    return (new IGLog[] { });
+                    return new IGLog[] { };
                 
                 var fileContent = System.IO.File.ReadAllText(_glogPath);
                 // Strips that type name from the text before parsing, so entries containing it
