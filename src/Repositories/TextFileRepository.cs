@@ -27,6 +27,9 @@ namespace Melrinix.Logger.Repositories
         /// </summary>
         private static readonly object _fileLock = new object();
 
+        private static string ToEntry(IGLog gLog) =>
+            $"{string.Join("",_separator)}{JsonConvert.SerializeObject(gLog)}{Environment.NewLine}";
+
         public override IGLog[] GetByLimit()
         {
             try
@@ -76,8 +79,7 @@ namespace Melrinix.Logger.Repositories
             DoAction(() =>
             {
                 lock (_fileLock)
-                    System.IO.File.AppendAllText(_glogPath,
-                        $"{string.Join("",_separator)}{JsonConvert.SerializeObject(gLog)}{Environment.NewLine}");
+                    System.IO.File.AppendAllText(_glogPath, ToEntry(gLog));
             });
         }
 
@@ -85,8 +87,7 @@ namespace Melrinix.Logger.Repositories
         {
             DoAction(() =>
             {
-                var fileContent = string.Concat(
-                    gLogs.Select(c => $"{string.Join("",_separator)}{JsonConvert.SerializeObject(c)}{Environment.NewLine}"));
+                var fileContent = string.Concat(gLogs.Select(ToEntry));
                 lock (_fileLock)
                     System.IO.File.AppendAllText(_glogPath, fileContent);
             });
@@ -102,8 +103,7 @@ namespace Melrinix.Logger.Repositories
             DoAction(() =>
             {
                 lock (_fileLock)
-                    System.IO.File.WriteAllText(_glogPath, string.Concat(GetByLimit().Skip(ids.Length)
-                        .Select(c => $"{string.Join("",_separator)}{JsonConvert.SerializeObject(c)}{Environment.NewLine}")));
+                    System.IO.File.WriteAllText(_glogPath, string.Concat(GetByLimit().Skip(ids.Length).Select(ToEntry)));
             });
         }
     }
